@@ -40,26 +40,36 @@ namespace Tests
         }
 
         [Fact]
-        public void StatusButtonCancelsARunningDownloadOnce()
+        public void StatusButtonCancelsARunningDownloadOnceAndNeitherItNorAFailedOneShowsDone()
         {
             string folder = TestWeb.NewFolder();
             var files = new Dictionary<string, byte[]> { { "slow.mp4", TestWeb.Bytes(1000000) } };
             using (var web = new TestWeb(files, slow: true))
             using (var downloader = new frmDownloader())
             using (var downer = new WebClient())
+            using (var failing = new WebClient())
             {
                 bool? cancelled = null;
+                bool failed = false;
                 downer.DownloadFileCompleted += (sender, e) => cancelled = e.Cancelled;
+                failing.DownloadFileCompleted += (sender, e) => failed = e.Error != null;
                 downloader.Download(downer, Path.Combine(folder, "slow.mp4"), web.BaseUrl + "slow.mp4");
-                var status = (Button)((TableLayoutPanel)downloader.Controls[0]).GetControlFromPosition(2, 0);
+                // Nothing listens on this port.
+                downloader.Download(failing, Path.Combine(folder, "gone.mp4"), "http://127.0.0.1:" + TestWeb.FreePort() + "/gone.mp4");
+                var table = (TableLayoutPanel)downloader.Controls[0];
+                var status = (Button)table.GetControlFromPosition(2, 0);
+                var failedStatus = (Button)table.GetControlFromPosition(2, 1);
+                Image closeImage = status.Image, failedImage = failedStatus.Image;
 
                 // A click reaches only a button that is on screen.
                 downloader.Show();
                 status.PerformClick();
 
                 Assert.False(status.Enabled);
-                TestWeb.PumpUntil(() => cancelled.HasValue);
+                TestWeb.PumpUntil(() => cancelled.HasValue && failed);
                 Assert.True(cancelled);
+                Assert.Same(closeImage, status.Image);
+                Assert.Same(failedImage, failedStatus.Image);
             }
         }
     }

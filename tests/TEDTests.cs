@@ -76,19 +76,22 @@ namespace Tests
         }
 
         [Fact]
-        public void ConverterTakesTheYearFromTheUrlAndKeepsApostrophesInThemes()
+        public void ConverterTakesTheYearFromTheUrlKeepsApostrophesInThemesAndTheFirstMirror()
         {
             TalkManager talkManager = convertAndLoad(
                 "Women's Voices/a.mp4", "http://127.0.0.1/talks/a_2009.mp4",
                 "Science/b.mp4", "http://127.0.0.1/talks/b.mp4",
+                // A file element with two mirror urls.
+                "Science/c.mp4", "http://127.0.0.1/talks/c_2010.mp4</url><url type=\"http\">http://127.0.0.1/mirror/c_2010.mp4",
                 "Science/notes.txt", "http://127.0.0.1/talks/notes.txt");
 
             Assert.Equal(new[] { "Women's Voices", "Science" }, talkManager.Themes.Rows.Cast<DataRow>().Select(r => r["Theme"]));
             DataRow[] voices = talkManager.Themes.Rows[0].GetChildRows("themes_talks");
             Assert.Equal("a.mp4", voices.Single()["Name"]);
             Assert.Equal(2009, voices.Single()["Year"]);
-            DataRow science = talkManager.Themes.Rows[1].GetChildRows("themes_talks").Single();
-            Assert.Equal(0, science["Year"]);
+            DataRow[] science = talkManager.Themes.Rows[1].GetChildRows("themes_talks");
+            Assert.Equal(0, science[0]["Year"]);
+            Assert.Equal("http://127.0.0.1/talks/c_2010.mp4", science.Single(r => (string)r["Name"] == "c.mp4")["URL"]);
         }
 
         [Fact]

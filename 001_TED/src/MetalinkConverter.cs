@@ -45,8 +45,8 @@ namespace TED
         {
             // Only a text node directly after a url element qualifies, because the flag is reset
             // for every node visited; the row then goes in with the theme and name set by the
-            // preceding file element.
-            if (lastNodeWasUrl && node.Value.EndsWith(".mp4"))
+            // preceding file element, once, so a file's further mirror urls are skipped.
+            if (lastNodeWasUrl && node.Value.EndsWith(".mp4") && currentRow.RowState == DataRowState.Detached)
             {
                 addUrlAndDate(node.Value);
                 convertedData.Rows.Add(currentRow);

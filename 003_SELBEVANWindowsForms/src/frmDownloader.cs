@@ -60,9 +60,9 @@ namespace SELBEVAN.WindowsForms
                     button.Enabled = false;
                 }
             };
-            // The done image is set on any completion, so a cancelled download also ends showing
-            // it.
-            downer.DownloadFileCompleted += (sender, args) => { button.Image = (Image)global::WindowsForms.Images.btnDone; };
+            // The done image is set only when the file finished; a cancelled or failed download
+            // keeps the close image.
+            downer.DownloadFileCompleted += (sender, args) => { if (args.Error == null && !args.Cancelled) button.Image = (Image)global::WindowsForms.Images.btnDone; };
 
             return button;
         }
