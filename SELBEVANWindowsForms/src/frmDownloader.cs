@@ -39,7 +39,7 @@ namespace SELBEVAN.WindowsForms
         private Button getBrowse(string fileName)
         {
             Button button = getBaseButton();
-            button.Image = (Image)global::WindowsForms.Images.Browse1;
+            button.Image = global::WindowsForms.Images.Browse1;
             // Opens the folder that holds the file, not the file itself.
             button.Click += (sender, args) => Process.Start(Path.GetDirectoryName(fileName));
 
@@ -49,7 +49,7 @@ namespace SELBEVAN.WindowsForms
         private Button getStatusButton(WebClient downer, string fileName)
         {
             Button button = getBaseButton();
-            button.Image = (Image)global::WindowsForms.Images.btnClose1;
+            button.Image = global::WindowsForms.Images.btnClose1;
             button.Click += (sender, args) =>
             {
                 // Cancel only while a transfer is running; afterwards the click does nothing, and
@@ -62,7 +62,7 @@ namespace SELBEVAN.WindowsForms
             };
             // The done image is set only when the file finished; a cancelled or failed download
             // keeps the close image.
-            downer.DownloadFileCompleted += (sender, args) => { if (args.Error == null && !args.Cancelled) button.Image = (Image)global::WindowsForms.Images.btnDone; };
+            downer.DownloadFileCompleted += (sender, args) => { if (args.Error == null && !args.Cancelled) button.Image = global::WindowsForms.Images.btnDone; };
 
             return button;
         }

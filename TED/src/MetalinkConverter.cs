@@ -87,11 +87,11 @@ namespace TED
             // The year is the first four characters after the last underscore, e.g.
             // "talk_2009.mp4" gives 2009; with no underscore the year stays 0.
             string[] dateSplit = value.Split('_');
-            currentRow["URL"] = value;
+            currentRow[FieldNames.URL] = value;
             int year = 0;
             if (dateSplit.Length > 1)
                 year = Convert.ToInt32(dateSplit[dateSplit.Length - 1].Substring(0, 4));
-            currentRow["Year"] = year;
+            currentRow[FieldNames.Year] = year;
         }
 
         private void addThemeAndName(string value)
@@ -99,8 +99,8 @@ namespace TED
             // Expects "theme/name"; a value without a slash throws on the second index, and any
             // further segments are dropped.
             string[] themeSplit = value.Split('/');
-            currentRow["Theme"] = themeSplit[0];
-            currentRow["Name"] = themeSplit[1];
+            currentRow[FieldNames.Theme] = themeSplit[0];
+            currentRow[FieldNames.Name] = themeSplit[1];
         }
 
         /// <summary>

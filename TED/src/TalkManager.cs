@@ -79,7 +79,7 @@ namespace TED
 
             if (Directory.Exists(convertedDataPath) && File.Exists(xsdPath) && File.Exists(dataPath))
             {
-                talkData = new DataSet(Path.Combine(convertedDataPath, TEDConstants.dataSetDataFileName));
+                talkData = new DataSet(dataPath);
                 // The schema is read first so columns keep their types and the relation.
                 talkData.ReadXmlSchema(xsdPath);
                 talkData.ReadXml(dataPath);
